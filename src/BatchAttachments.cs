@@ -5,6 +5,7 @@ using Microsoft.VisualStudio.Services.WebApi.Patch;
 using Microsoft.VisualStudio.Services.WebApi.Patch.Json;
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 
 
 namespace DevOpsBatchAttachmentTool
@@ -27,8 +28,7 @@ namespace DevOpsBatchAttachmentTool
         public void MatchWorkItem(string source)
         {
             // The same pattern matches both top-level and response folders. It is tested against
-            // the full path, not just the folder name, and Match takes the first hit anywhere in
-            // that path.
+            // the full path and gives only the digits before '_' in the path's last folder name.
             var viewpointIDRegex = BatchAttachments.RegExAnchor();
             foreach (string directory in Directory.GetDirectories(source))
             {
@@ -141,6 +141,10 @@ namespace DevOpsBatchAttachmentTool
             // Sum of attachments across all folders in this run.
             Console.WriteLine($"Uploaded {TotalFiles} Screenshot to AzDO");
         }
+
+        // The ID of a folder: the digits that begin the last folder name of a path, before its '_'.
+        [GeneratedRegex(@"(?<=[/\\])\d+(?=_[^/\\]*$)")]
+        private static partial Regex RegExAnchor();
 
     }
 }

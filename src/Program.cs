@@ -41,11 +41,10 @@ namespace DevOpsBatchAttachmentTool
             }
             else
             {
-                // Each argument is found by substring and its value is the text between the first
+                // Each argument is found by its name followed by '=' and its value is the text between the first
                 // and second '='. A missing source gives null, which DirectoryInfo rejects with an
-                // exception. Because the lookup is by substring, an argument whose text contains
-                // "url" or "source" can be picked up by the wrong lookup.
-                var source = args.FirstOrDefault(x => x.Contains("source"))?.Split("=")[1];
+                // exception.
+                var source = args.FirstOrDefault(x => x.StartsWith("source="))?.Split("=")[1];
                 var directory = new DirectoryInfo(source);
                 var printedOutDirectory = $"Total {nameof(directory.FullName)} to be uploaded: {directory.FullName}";
                 Console.WriteLine($"Your source being uploaded: {source}");
@@ -60,7 +59,7 @@ namespace DevOpsBatchAttachmentTool
                 // Only the key '1' proceeds. Any other key quits without contacting the server.
                 if (confirmation.KeyChar == '1')
                 {
-                    var url = args.FirstOrDefault(x => x.Contains("url"))?.Split("=")[1];
+                    var url = args.FirstOrDefault(x => x.StartsWith("url="))?.Split("=")[1];
                     if (url is not null)
                     {
                         // Quotes left in by the shell are removed. Source is not stripped this
@@ -68,7 +67,7 @@ namespace DevOpsBatchAttachmentTool
                         url = url.Replace("\"", "");
                     }
 
-                    var personalAccessToken = args.FirstOrDefault(x => x.Contains("personalAccessToken"))?.Split("=")[1];
+                    var personalAccessToken = args.FirstOrDefault(x => x.StartsWith("personalAccessToken="))?.Split("=")[1];
                     if (personalAccessToken is not null)
                     {
                         personalAccessToken = personalAccessToken.Replace("\"", "");
