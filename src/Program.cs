@@ -53,7 +53,7 @@ namespace DevOpsBatchAttachmentTool
 
                 // Pauses so the path can be checked before the confirmation prompt.
                 Console.ReadKey();
-                Console.WriteLine($"Are you sure you would like to upload all files for {nameof(directory.FullName)}. Response 1 for yes 0 for no");
+                Console.WriteLine($"Are you sure you would like to upload all files for {directory.FullName}. Response 1 for yes 0 for no");
                 var confirmation = Console.ReadKey();
                 Console.WriteLine(Environment.NewLine);
                 // Only the key '1' proceeds. Any other key quits without contacting the server.
