@@ -29,7 +29,7 @@ namespace DevOpsBatchAttachmentTool
         {
             // The same pattern matches both top-level and response folders. It is tested against
             // the full path and gives only the digits before '_' in the path's last folder name.
-            var viewpointIDRegex = BatchAttachments.RegExAnchor();
+            var viewpointIDRegex = BatchAttachments.FolderIdRegex();
             foreach (string directory in Directory.GetDirectories(source))
             {
                 if (viewpointIDRegex.IsMatch(directory))
@@ -144,7 +144,7 @@ namespace DevOpsBatchAttachmentTool
 
         // The ID of a folder: the digits that begin the last folder name of a path, before its '_'.
         [GeneratedRegex(@"(?<=[/\\])\d+(?=_[^/\\]*$)")]
-        private static partial Regex RegExAnchor();
+        private static partial Regex FolderIdRegex();
 
     }
 }
